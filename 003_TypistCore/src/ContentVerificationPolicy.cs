@@ -1,0 +1,12 @@
+using System.Security.Cryptography;
+
+namespace TypistCore;
+
+/// <summary>
+/// Selects when typed content is checked against the expected text.
+/// </summary>
+public enum ContentVerificationPolicy
+{
+    Checkpoints,
+    AfterTyping
+}
