@@ -24,3 +24,9 @@ public enum PurchaseStatus
     Rejected = 3,
     Revoked = 4,
 }
+
+public enum OrderMethod
+{
+    Card = 0,
+    Bank = 1,
+}

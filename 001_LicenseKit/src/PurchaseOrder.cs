@@ -64,9 +64,12 @@ namespace LicenseKit
 
         /// <summary>Six characters from the unambiguous order-id alphabet.</summary>
         public static bool IsValidId(string? id) =>
-            id is { Length: IdLength } && id.All(c => "23456789ABCDEFGHJKMNPQRSTUVWXYZ".Contains(c));
+            id is { Length: IdLength } && id.All(c => IdAlphabet.Contains(c));
 
         public const int IdLength = 6;
+
+        /// <summary>Digits and capitals without the look-alikes 0, 1, I, L and O; redeem codes use it too.</summary>
+        public const string IdAlphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ";
 
         /// <summary>
         /// Example: 1234 gives "¥12.34" and 5 gives "¥0.05". FromJson passes it only positive

@@ -112,7 +112,7 @@ public static class FinalContentComparator
         return (report with { Hunks = certain, Truncated = report.Truncated || uncertain }, uncertain);
     }
 
-    private static bool CanBePlaceholder(Rune rune) =>
+    internal static bool CanBePlaceholder(Rune rune) =>
         rune.Value > 0xFFFF || (rune.Value > 0x7F && ContentComparator.IsEmojiLikeBmp(rune.Value));
 
     private static bool HasCertainOrdinaryDifference(string expected, string actual)
