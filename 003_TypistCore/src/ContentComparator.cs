@@ -19,15 +19,19 @@ public static class ContentComparator
         {
             var kind = r.E0 == r.E1 ? DifferenceKind.Insertion
                 : r.A0 == r.A1 ? DifferenceKind.Deletion : DifferenceKind.Replacement;
-            // The same rule as FinalContentComparator.Compare: an empty range sits inside when on
-            // either boundary; a nonempty one must fit wholly within.
-            var outside = insertion is { } i &&
-                (r.E0 < i.Start || (r.E0 == r.E1 ? r.E0 > i.End : r.E1 > i.End));
-            return new DifferenceHunk(kind, r.E0, r.E1 - r.E0, r.A0, r.A1 - r.A0, outside);
+            return new DifferenceHunk(kind, r.E0, r.E1 - r.E0, r.A0, r.A1 - r.A0, OutsideInsertion(r.E0, r.E1 - r.E0, insertion));
         }).ToList();
         return new ComparisonReport(hunks, runs.Count > maxHunks, expected.Length, actual.Length,
             FinalContentComparator.CanonicallyEqual(expected, actual));
     }
+
+    /// <summary>
+    /// Whether an expected-text range lies outside the insertion. A zero-length range is an insertion
+    /// point and counts as inside when it sits on either boundary; a nonempty one must fit wholly within.
+    /// </summary>
+    internal static bool OutsideInsertion(int start, int length, (int Start, int End)? insertion) =>
+        insertion is { } i &&
+        (length == 0 ? start < i.Start || start > i.End : start < i.Start || start + length > i.End);
 
     /// <summary>
     /// The texts match rune for rune, except that where the expected rune can be a placeholder

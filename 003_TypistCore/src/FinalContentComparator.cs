@@ -38,10 +38,7 @@ public static class FinalContentComparator
             var ac = a.RawRange(h.ActualStart, h.ActualLength);
             // A zero-length hunk is an insertion point and counts as inside when it sits on either
             // boundary; a nonempty hunk must fit wholly within the range.
-            var outside = insertion is { } i &&
-                (ex.Length == 0
-                    ? ex.Start < i.Start || ex.Start > i.End
-                    : ex.Start < i.Start || ex.Start + ex.Length > i.End);
+            var outside = ContentComparator.OutsideInsertion(ex.Start, ex.Length, insertion);
             return h with
             {
                 ExpectedStart = ex.Start,
