@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace TypistCore;
 
 public static class ContentComparator
