@@ -93,8 +93,8 @@ namespace LicenseKit
             if (json.TryGetProperty("payment", out var p) && p.ValueKind == JsonValueKind.Object)
             {
                 note = Str(p, "note");
-                if (p.TryGetProperty("options", out var opts0) && opts0.ValueKind == JsonValueKind.Array)
-                    foreach (var el in opts0.EnumerateArray())
+                if (p.TryGetProperty("options", out var optionsJson) && optionsJson.ValueKind == JsonValueKind.Array)
+                    foreach (var el in optionsJson.EnumerateArray())
                     {
                         // A malformed option entry is dropped without rejecting the whole order.
                         if (el.ValueKind != JsonValueKind.Object) continue;
